@@ -929,8 +929,9 @@ namespace dnschooser_winclient
 
         void ShowAsNotifyIcon()
         {
-            this.Hide();
+            // ShowInTaskbar goes first: changed on a hidden form, it shows the form again under Mono.
             ShowInTaskbar = false;
+            this.Hide();
             // Turning Visible off and on again re-adds the tray icon to the shell.
             notifyIcon.Visible = false;
             notifyIcon.Visible = true;
@@ -1070,12 +1071,13 @@ namespace dnschooser_winclient
             // Sends the user to a download page instead of downloading in place. The exit event is
             // routed to ForceExit.
             AutoUpdaterDotNET.AutoUpdater.OpenDownloadPage = true;
-            AutoUpdaterDotNET.AutoUpdater.Start("https://updates.example/dnschooser-pub/raw/master/release/autoupdate.xml");
+            AutoUpdaterDotNET.AutoUpdater.Start(System.Configuration.ConfigurationManager.AppSettings["AutoUpdateUrl"]);
 
             // When the service starts the client, it goes straight to the tray.
+            // Deferred until the window is shown, since a hide inside Load is undone by the show.
             if(Program.autoStartByService)
             {
-                this.ShowAsNotifyIcon();
+                this.BeginInvoke(new MethodInvoker(this.ShowAsNotifyIcon));
             }
         }
 

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 
 namespace dnschooser_winclient
 {
-    class DNSChooserAnalyticsSession : AnalyticsSession
+    class DNSChooserAnalyticsSession : MyAnalyticsSession
     {
         protected override string GetUniqueVisitorId()
         {         
