@@ -23,18 +23,34 @@ namespace dnschooser_winclient.Tests
         readonly List<KeyValuePair<RegistryKey, Snapshot>> saved = new List<KeyValuePair<RegistryKey, Snapshot>>();
         readonly List<Form> forms = new List<Form>();
 
+        static ClientTest()
+        {
+            // xunit's AppDomain base directory lacks the trailing separator that the program's own
+            // has and that the client's file paths rely on.
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+            if (!setup.ApplicationBase.EndsWith("/"))
+                setup.ApplicationBase += "/";
+        }
+
         protected ClientTest()
         {
-            foreach (var key in new[] { Tuple.Create(Registry.LocalMachine, ServiceKey), Tuple.Create(Registry.LocalMachine, InterfacesKey.TrimEnd('\\')),
-                Tuple.Create(Registry.CurrentUser, ClientKey), Tuple.Create(Registry.CurrentUser, @"Software\Gazebo\DNSChooserClient") })
+            foreach (var key in new[] { Tuple.Create(Registry.LocalMachine, "SYSTEM"),
+                Tuple.Create(Registry.CurrentUser, @"Software\Examplesoft"), Tuple.Create(Registry.CurrentUser, @"Software\Gazebo") })
                 saved.Add(new KeyValuePair<RegistryKey, Snapshot>(key.Item1, Snapshot.Take(key.Item1, key.Item2)));
+            StopService();
+            Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
+            Program.RegistryWriteInt(Registry.CurrentUser, ClientKey, "DisableAutoManNICs", 1);
             Program.closeType = 0;
         }
 
         public virtual void Dispose()
         {
             foreach (Form form in forms)
+            {
+                Program.closeType = 2;
+                form.Close();
                 form.Dispose();
+            }
             StopService();
             foreach (var pair in saved)
                 pair.Value.Restore(pair.Key);
@@ -69,6 +85,16 @@ namespace dnschooser_winclient.Tests
             form.Show();
             Application.DoEvents();
             return form;
+        }
+
+        protected static void WaitFor(Func<bool> condition)
+        {
+            for (var watch = Stopwatch.StartNew(); !condition() && watch.ElapsedMilliseconds < 10000; )
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(50);
+            }
+            Assert.True(condition());
         }
 
         protected static void Poll(ApplicationForm form)
