@@ -225,7 +225,7 @@ namespace dnschooser_winclient
 
             // With no saved servers and DHCP off, the adapter would be left without DNS, so a
             // fixed server is set and no restart is requested.
-            if(oldDNS == "" && !this.IsDHCPEnabled())
+            if(string.IsNullOrEmpty(oldDNS) && !this.IsDHCPEnabled())
             {
                 oldDNS = "1.2.4.8";
                 needRestart = false;

@@ -31,7 +31,8 @@ namespace System.ServiceProcess
 
         public string DisplayName
         {
-            get { return (string)Read("DisplayName"); }
+            // A key that holds only the client's own subkeys, such as cowork, is no service.
+            get { return (string)Read("DisplayName") ?? throw new InvalidOperationException("Service " + serviceKey + " was not found."); }
         }
 
         public ServiceStartMode StartType
