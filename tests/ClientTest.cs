@@ -45,9 +45,9 @@ namespace dnschooser_winclient.Tests
 
         public virtual void Dispose()
         {
-            foreach (Form form in forms)
+            Program.closeType = 2;
+            foreach (Form form in forms.Where(f => !f.IsDisposed))
             {
-                Program.closeType = 2;
                 form.Close();
                 form.Dispose();
             }
@@ -125,7 +125,8 @@ namespace dnschooser_winclient.Tests
                 if (dialog == null)
                     return;
                 timer.Dispose();
-                texts.Add(string.Join("\n", dialog.Controls.Cast<Control>().Select(c => c.Text).Concat(new[] { dialog.Text })));
+                // Mono's message box paints its text from this field.
+                texts.Add(dialog.Text + "\n" + dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog));
                 dialog.DialogResult = answer;
             };
             timer.Start();
