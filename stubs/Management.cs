@@ -33,15 +33,15 @@ namespace System.Management
 
         internal ManagementObject(NetworkInterface nic)
         {
-            string settingID = nic.Name;
+            IPInterfaceProperties ip = nic.GetIPProperties();
             properties["Caption"] = nic.Name;
-            properties["SettingID"] = settingID;
-            properties["IPAddress"] = nic.GetIPProperties().UnicastAddresses.Select(a => a.Address.ToString()).ToArray();
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(InterfacesKey + settingID))
+            properties["SettingID"] = nic.Name;
+            properties["IPAddress"] = ip.UnicastAddresses.Select(a => a.Address.ToString()).ToArray();
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(InterfacesKey + nic.Name))
             {
                 properties["DHCPEnabled"] = (key?.GetValue("EnableDHCP") as int? ?? 0) != 0;
                 string nameServer = key?.GetValue("NameServer") as string;
-                string[] osServers = nic.GetIPProperties().DnsAddresses.Select(a => a.ToString()).ToArray();
+                string[] osServers = ip.DnsAddresses.Select(a => a.ToString()).ToArray();
                 properties["DNSServerSearchOrder"] = !string.IsNullOrEmpty(nameServer) ? nameServer.Split(',') : osServers.Length > 0 ? osServers : null;
             }
         }

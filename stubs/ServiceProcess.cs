@@ -23,7 +23,8 @@ namespace System.ServiceProcess
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(serviceKey))
             {
-                if (key == null)
+                // A key without a DisplayName, such as one holding only the client's cowork, is no service.
+                if (key == null || key.GetValue("DisplayName") == null)
                     throw new InvalidOperationException("Service " + serviceKey + " was not found.");
                 return key.GetValue(valueName);
             }
@@ -31,8 +32,7 @@ namespace System.ServiceProcess
 
         public string DisplayName
         {
-            // A key that holds only the client's own subkeys, such as cowork, is no service.
-            get { return (string)Read("DisplayName") ?? throw new InvalidOperationException("Service " + serviceKey + " was not found."); }
+            get { return (string)Read("DisplayName"); }
         }
 
         public ServiceStartMode StartType
