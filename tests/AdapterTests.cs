@@ -12,13 +12,6 @@ namespace dnschooser_winclient.Tests
     {
         const string CoworkKey = ServiceKey + @"\cowork";
 
-        // The adapter that owns the default route's address, the one auto-manage points at the service.
-        static NetworkListItem DefaultNIC()
-        {
-            string ip = IPHelper.getBestInterfaceIP();
-            return NetworkManager.GetNICs().Values.Single(nic => nic.IsDefaultNIC(ip));
-        }
-
         static void SetAdapter(string name, string nameServer, int dhcp)
         {
             Program.RegistryWriteString(Registry.LocalMachine, InterfacesKey + name, "NameServer", nameServer);
@@ -114,8 +107,7 @@ namespace dnschooser_winclient.Tests
 
             StopService();
             Poll(form);
-            using (var service = new ServiceController("dnschooser"))
-                Assert.Equal(ServiceControllerStatus.Running, service.Status);
+            Assert.Equal(ServiceControllerStatus.Running, ServiceStatus());
         }
     }
 }

@@ -65,6 +65,19 @@ namespace dnschooser_winclient.Tests
             }
         }
 
+        protected static ServiceControllerStatus ServiceStatus()
+        {
+            using (var service = new ServiceController("dnschooser"))
+                return service.Status;
+        }
+
+        // The adapter that owns the default route's address, the one auto-manage points at the service.
+        protected static NetworkListItem DefaultNIC()
+        {
+            string ip = IPHelper.getBestInterfaceIP();
+            return NetworkManager.GetNICs().Values.Single(nic => nic.IsDefaultNIC(ip));
+        }
+
         protected static void RunServiceExe(string args)
         {
             using (Process process = Process.Start(new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + "dnschooser.exe", args) { UseShellExecute = false }))

@@ -16,12 +16,6 @@ namespace dnschooser_winclient.Tests
             return Read(Registry.LocalMachine, ServiceKey + key, name);
         }
 
-        static ServiceControllerStatus ServiceStatus()
-        {
-            using (var service = new ServiceController("dnschooser"))
-                return service.Status;
-        }
-
         [Fact]
         public void InstallAndUninstallShowInThePolledLights()
         {

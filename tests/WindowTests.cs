@@ -79,8 +79,7 @@ namespace dnschooser_winclient.Tests
             ApplicationForm form = OpenForm();
             Click(form, "startstop_button");
             Poll(form);
-            string ip = IPHelper.getBestInterfaceIP();
-            Assert.Contains(NetworkManager.GetNICs().Values, nic => nic.IsDefaultNIC(ip) && nic.IsDNSChooserActive());
+            Assert.True(DefaultNIC().IsDNSChooserActive());
 
             AnswerDialog(DialogResult.Cancel);
             Field<ToolStripMenuItem>(form, "notifyIconContextExit").PerformClick();
