@@ -426,12 +426,13 @@ namespace dnschooser_winclient
                 }
                 else
                 {
-                    // Runs on the worker thread. Invoke blocks until the UI pass ends, so UI
-                    // refreshes never overlap.
-                    update_Service_Info_Once();
+                    // Invoke blocks until the UI pass ends, so UI refreshes never overlap. The
+                    // state is read on the UI thread too, so the adapters are never replaced
+                    // while a UI handler uses them.
                     
                     // update the UI from another thread.
                     Invoke((Delegate)new MethodInvoker(() => {
+                        update_Service_Info_Once();
                         UpdateUIStateInfo();
                         GC.Collect(); // sometimes it will hang the gui without this?
                     }));

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using System.Linq;
 using System.Management;
+using System.Reflection;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using Xunit;
@@ -56,6 +57,20 @@ namespace dnschooser_winclient.Tests
             list.SetItemChecked(index, false);
             Assert.Equal("9.9.9.9", NetworkManager.getDNSFromRegistry(name));
             Assert.Null(Read(Registry.LocalMachine, CoworkKey, name));
+        }
+
+        [Fact]
+        public void ThePollReplacesTheAdaptersOnlyWhenTheWindowIsNotBusy()
+        {
+            ApplicationForm form = OpenForm();
+            FieldInfo nics = typeof(ApplicationForm).GetField("NICitems", BindingFlags.NonPublic | BindingFlags.Instance);
+            object listed = nics.GetValue(form);
+            form.StartThread();
+
+            // The window's thread is busy, as in a tick's handler, for longer than a poll's second.
+            System.Threading.Thread.Sleep(2500);
+            Assert.Same(listed, nics.GetValue(form));
+            WaitFor(() => nics.GetValue(form) != listed);
         }
 
         [Theory]
