@@ -264,8 +264,8 @@ namespace dnschooser_winclient
         }
 
         /// <summary>
-        /// The delete runs before the adds so that only the listed servers remain. The processes
-        /// are not awaited, so they may run out of order.
+        /// The delete runs before the adds so that only the listed servers remain. Each process
+        /// is awaited, so they run in that order.
         /// </summary>
         public void setDNSv6(List<string> IPs)
         {
@@ -276,6 +276,7 @@ namespace dnschooser_winclient
 
             process.StartInfo = startInfo;
             process.Start();
+            process.WaitForExit();
             foreach (var IP in IPs)
             {
                 IPAddress parsedIP;
@@ -287,6 +288,7 @@ namespace dnschooser_winclient
                 startInfo.WindowStyle = ProcessWindowStyle.Minimized;
                 process.StartInfo = startInfo;
                 process.Start();
+                process.WaitForExit();
             }
         }
 
