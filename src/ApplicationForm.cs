@@ -57,7 +57,7 @@ namespace dnschooser_winclient
             // integrity level.
             Program.NativeMethods.ChangeWindowMessageFilter(Program.WM_FORCE_EXIT, Program.NativeMethods.MSGFLT_ADD);
             // listen for WTS session messages (which includes login, logout, etc)
-            Program.NativeMethods.WTSRegisterSessionNotification(this.Handle, Program.WM_WTSSESSION_CHANGE);
+            Program.NativeMethods.WTSRegisterSessionNotification(this.Handle, Program.NativeMethods.NOTIFY_FOR_THIS_SESSION);
 
             InitializeComponent();
 
