@@ -346,6 +346,7 @@ namespace dnschooser_winclient
                 Process process = Process.Start(startInfo);
                 // Blocks the UI thread until the installer process exits.
                 process.WaitForExit();
+                process.Dispose();
             }
             catch(Exception ex)
             {

@@ -70,8 +70,9 @@ namespace dnschooser_winclient
         public static Dictionary<string, NetworkListItem> GetNICs()
         {
             Dictionary<string, NetworkListItem> NICs = new Dictionary<string, NetworkListItem>();
-            ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration Where IPEnabled = 'True'");
-            foreach (ManagementObject mo in search.Get())
+            using (ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration Where IPEnabled = 'True'"))
+            using (ManagementObjectCollection results = search.Get())
+            foreach (ManagementObject mo in results)
             {  
                 bool ReleaseManagementObject = false;
     
@@ -108,12 +109,11 @@ namespace dnschooser_winclient
                 if (!ReleaseManagementObject)
                     mo.Dispose();
             }
-            search.Dispose();
             return NICs;
         }
 
         /// <summary>
-        /// The items from GetNICs are never released here.
+        /// The items from GetNICs are released once every adapter is restored.
         /// </summary>
         public static void RestoreAllNICconfig()
         {
@@ -122,6 +122,7 @@ namespace dnschooser_winclient
             {
                 NIC.Value.DeatctiveDNSChooser();
             }
+            ReleaseNICs(NICs);
         }
 
         public static void ReleaseNICs(Dictionary<string, NetworkListItem> NICs)
@@ -255,6 +256,7 @@ namespace dnschooser_winclient
             ManagementBaseObject Ret = NICconfig.InvokeMethod("SetDNSServerSearchOrder", DNS_Property, null);
             DNS_Property.Dispose();
             UInt32 ret = (uint)Ret["ReturnValue"];
+            Ret.Dispose();
             // On result 84 the servers are written straight to the registry instead.
             if(ret == 84)
             {
