@@ -382,6 +382,11 @@ namespace dnschooser_winclient
                 this.ServiceAutoStart = s.StartType == ServiceStartMode.Automatic;
                 this.CryptProcRunning = s.Status == ServiceControllerStatus.Running;
             }
+            else
+            {
+                this.ServiceAutoStart = false;
+                this.CryptProcRunning = false;
+            }
             s.Dispose();  // release
 
             NetworkManager.ReleaseNICs(NICitems);
