@@ -921,8 +921,8 @@ namespace dnschooser_winclient
             }
             // The key is the item text, and UpdateCheckListBox keeps those texts equal to the
             // NICitems keys.
-            NetworkListItem item = NICitems[cklistNICs.Items[e.Index].ToString()];
-            if (item != null)
+            NetworkListItem item;
+            if (NICitems.TryGetValue(cklistNICs.Items[e.Index].ToString(), out item))
             {
                 if (e.CurrentValue != CheckState.Checked)
                 {
