@@ -929,7 +929,7 @@ namespace dnschooser_winclient
                     item.ActiveDNSChooser();
                 } else
                 {
-                    item.DeatctiveDNSChooser();
+                    item.DeactiveDNSChooser();
                 }
             }
         }

@@ -120,7 +120,7 @@ namespace dnschooser_winclient
             Dictionary<string,NetworkListItem> NICs = GetNICs();
             foreach (KeyValuePair<string, NetworkListItem> NIC in NICs )
             {
-                NIC.Value.DeatctiveDNSChooser();
+                NIC.Value.DeactiveDNSChooser();
             }
             ReleaseNICs(NICs);
         }
@@ -209,7 +209,7 @@ namespace dnschooser_winclient
             setDNS("127.0.0.1");
         }
 
-        public bool DeatctiveDNSChooser()
+        public bool DeactiveDNSChooser()
         {
             if (this.Name() == null || !this.IsDNSChooserActive())
             {

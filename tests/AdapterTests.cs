@@ -83,7 +83,7 @@ namespace dnschooser_winclient.Tests
             SetAdapter(name, "127.0.0.1", dhcp);
             Program.RegistryWriteString(Registry.LocalMachine, CoworkKey, name, backup);
 
-            DefaultNIC().DeatctiveDNSChooser();
+            DefaultNIC().DeactiveDNSChooser();
 
             Assert.Equal(restored, NetworkManager.getDNSFromRegistry(name));
         }
