@@ -74,7 +74,7 @@ namespace dnschooser_winclient
             using (ManagementObjectCollection results = search.Get())
             foreach (ManagementObject mo in results)
             {  
-                bool ReleaseManagementObject = false;
+                bool KeepManagementObject = false;
     
                 string nicCaption = mo["Caption"] as string;
                 if (nicCaption != null)
@@ -96,7 +96,7 @@ namespace dnschooser_winclient
                         try
                         {
                             NICs.Add(nicCaption, new NetworkListItem(mo));
-                            ReleaseManagementObject = true;
+                            KeepManagementObject = true;
                         }
                         catch (ArgumentException)
                         {
@@ -106,7 +106,7 @@ namespace dnschooser_winclient
                 }
                 // An object not handed to a NetworkListItem is disposed here, since nothing else
                 // holds it.
-                if (!ReleaseManagementObject)
+                if (!KeepManagementObject)
                     mo.Dispose();
             }
             return NICs;
