@@ -400,19 +400,19 @@ namespace dnschooser_winclient
             NeedRestartService = false;
             foreach (string key in Program.SERVICE_CONFIG_KEYS)
             {
-                string vale = Program.RegistryReadString(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser\\Parameters", key);
+                string value = Program.RegistryReadString(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser\\Parameters", key);
                 // ParametersLast holds the values the running service was started with. Any key
                 // whose value differs from Parameters marks the service as needing a restart. A
                 // key missing from both counts as equal.
-                string last_vale = Program.RegistryReadString(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser\\ParametersLast", key);
-                if (vale != last_vale)
+                string last_value = Program.RegistryReadString(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser\\ParametersLast", key);
+                if (value != last_value)
                 {
                     NeedRestartService = true;
                 }
 
-                if (vale != null)
+                if (value != null)
                 {
-                    ServiceConfigs.Add(key, vale);
+                    ServiceConfigs.Add(key, value);
                 }
             }
         }
