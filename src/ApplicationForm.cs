@@ -378,7 +378,6 @@ namespace dnschooser_winclient
 
             if (dnschooserSrvInstalled)
             {
-                this.ServiceInstalled = true;
                 this.ServiceAutoStart = s.StartType == ServiceStartMode.Automatic;
                 this.CryptProcRunning = s.Status == ServiceControllerStatus.Running;
             }
@@ -437,7 +436,7 @@ namespace dnschooser_winclient
                     // while a UI handler uses them.
                     
                     // update the UI from another thread.
-                    Invoke((Delegate)new MethodInvoker(() => {
+                    Invoke(new MethodInvoker(() => {
                         update_Service_Info_Once();
                         UpdateUIStateInfo();
                         GC.Collect(); // sometimes it will hang the gui without this?
@@ -847,19 +846,19 @@ namespace dnschooser_winclient
             if (!Program.EnterAdminMode(null))
                 return;
             // AutoCheck is off, so Checked still holds the old state here. Checked means the
-            // service is automatic now and is being set to 3 (demand start); otherwise it is set
-            // to 2 (automatic start). The box is flipped only after the registry write, so a
-            // cancelled dialog leaves it as it was.
+            // service is automatic now and is being set to Manual (demand start); otherwise it is
+            // set to Automatic. The box is flipped only after the registry write, so a cancelled
+            // dialog leaves it as it was.
             if (chkServiceAutoStart.Checked)
             {
                 DialogResult result = MessageBox.Show("不自动启动服务会导致您下次重启计算机后DNS Chooser不运行，无法使用DNS Chooser服务，为保证一致性，在退出此客户端时会自动重置DNS设置，且此重置操作不保证成功！", "注意", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button2);
                 if (result != DialogResult.OK)
                     return;
-                Program.RegistryWriteInt(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser", "Start", 3);
+                Program.RegistryWriteInt(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser", "Start", (int)ServiceStartMode.Manual);
                 ServiceAutoStart = false;
             } else
             {
-                Program.RegistryWriteInt(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser", "Start", 2);
+                Program.RegistryWriteInt(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dnschooser", "Start", (int)ServiceStartMode.Automatic);
                 ServiceAutoStart = true;
             }
             chkServiceAutoStart.Checked = !chkServiceAutoStart.Checked;
