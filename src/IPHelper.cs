@@ -130,22 +130,21 @@ namespace dnschooser_winclient
 
         public static string getDefaultRouteIP()
         {
-	      MIB_IPFORWARDROW m = new MIB_IPFORWARDROW();
-	      int Result = GetBestRoute( (UInt32)0, (UInt32)0, out m  );
+	      MIB_IPFORWARDROW m;
+	      int Result = GetBestRoute(0, 0, out m);
           if(Result != 0)
           {
               return "";
           }
           // dwForwardNextHop is already in network byte order, which is the order IPAddress(long)
           // expects, so no swap is needed.
-          IPAddress newipd = new IPAddress(m.dwForwardNextHop);
-          return newipd.ToString();
+          return new IPAddress(m.dwForwardNextHop).ToString();
         }
 
         public static string getBestInterfaceIP()
         {
-            UInt32 BestIfIndex = 0;
-            int Result = GetBestInterface((UInt32)0, out BestIfIndex);
+            UInt32 BestIfIndex;
+            int Result = GetBestInterface(0, out BestIfIndex);
             if(Result != 0)
             {
                 return "";
@@ -153,10 +152,9 @@ namespace dnschooser_winclient
 
             // The first call uses room for a single record; if more adapters exist, the call
             // reports ERROR_BUFFER_OVERFLOW and updates len to the needed size.
-            Int64 len = 0;
-            len = Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
+            Int64 len = Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
             // Every return path below must free this buffer.
-            IntPtr pAdapterInfo = Marshal.AllocHGlobal((int)(IntPtr)len);
+            IntPtr pAdapterInfo = Marshal.AllocHGlobal((int)len);
             int ret = GetAdaptersInfo(pAdapterInfo, ref len);
             if (ret == ERROR_BUFFER_OVERFLOW) // ERROR_BUFFER_OVERFLOW == 111
             {
@@ -181,7 +179,7 @@ namespace dnschooser_winclient
 
                     // BestIfIndex is unsigned while Index is int, so both are widened to long
                     // before they are compared.
-                    if(AdapterInfo.Index == (long)BestIfIndex)
+                    if(AdapterInfo.Index == BestIfIndex)
                     {
                         string ip = AdapterInfo.IpAddressList.IpAddress.Address;
                         // The address string was already copied to managed memory, so freeing the
@@ -208,9 +206,8 @@ namespace dnschooser_winclient
         /// </summary>
         public static string getFirstMAC()
         {
-            Int64 len = 0;
-            len = Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
-            IntPtr pAdapterInfo = Marshal.AllocHGlobal((int)(IntPtr)len);
+            Int64 len = Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
+            IntPtr pAdapterInfo = Marshal.AllocHGlobal((int)len);
             int ret = GetAdaptersInfo(pAdapterInfo, ref len);
             if (ret == ERROR_BUFFER_OVERFLOW) // ERROR_BUFFER_OVERFLOW == 111
             {

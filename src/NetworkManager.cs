@@ -165,7 +165,7 @@ namespace dnschooser_winclient
             if (bestIp == "")
                 return false;
             string[] IPs = NICconfig["IPAddress"] as string[];
-            return IPs != null && new System.Collections.Generic.List<string>(IPs).Contains(bestIp);
+            return IPs != null && IPs.Contains(bestIp);
         }
 
         public bool IsDNSChooserActive()
